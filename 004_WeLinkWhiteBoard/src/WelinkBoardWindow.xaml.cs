@@ -88,6 +88,7 @@ namespace WeLinkWhiteBoard
                 whiteBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\白色（选中）.png"));
                 redBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\红色.png"));
                 eraserBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\橡皮擦.png"));
+                ClearAllBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\清除.png"));
 
                 DispatcherTimer timer = new DispatcherTimer();
                 timer.Tick += new EventHandler(timer_Tick);
@@ -413,30 +414,30 @@ namespace WeLinkWhiteBoard
             // queued.
             if (str.Substring(14, 3) == "001")
             {
-                pointItem.CmdAction = PointItem.CommandAction.UP;
+                pointItem.CmdAction = PointItem.CommandAction.Down;
             }
             else if (str.Substring(14, 3) == "002")
             {
-                pointItem.CmdAction = PointItem.CommandAction.DOWN;
+                pointItem.CmdAction = PointItem.CommandAction.Move;
             }
             else if (str.Substring(14, 3) == "003")
             {
-                pointItem.CmdAction = PointItem.CommandAction.MOVE;
+                pointItem.CmdAction = PointItem.CommandAction.Up;
             }
             else if (str.Substring(14, 3) == "004")
             {
-                pointItem.CmdAction = PointItem.CommandAction.FINPRESS;
+                pointItem.CmdAction = PointItem.CommandAction.Erase;
             }
 
-            // Colour digit 1 maps to white and 0 to red. Other digits leave Color at its default
-            // rather than rejecting the point.
+            // Colour digit 1 maps to white and 2 to red, as SolneLix writes them. Other digits
+            // leave Color at its default rather than rejecting the point.
             switch (colorCode)
             {
                 case 1:
-                    pointItem.Color = GlobalConst.ColorEnum.WHITE;
+                    pointItem.Color = GlobalConst.ColorEnum.White;
                     break;
-                case 0:
-                    pointItem.Color = GlobalConst.ColorEnum.RED;
+                case 2:
+                    pointItem.Color = GlobalConst.ColorEnum.Red;
                     break;
                 default:
                     break;
@@ -470,14 +471,14 @@ namespace WeLinkWhiteBoard
         /// <param name="e"></param>
         private void redBtn_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            GlobalConst.Color = GlobalConst.ColorEnum.RED;
+            GlobalConst.Color = GlobalConst.ColorEnum.Red;
             redBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\红色（选中）.png"));
             whiteBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\白色.png"));
             // The eraser button's Tag records its state. The value set in eraserBtn_MouseDown
             // means the eraser is active, so choosing a colour switches back to drawing.
             if (eraserBtn.Tag.ToString() == "画笔")
             {
-                GlobalConst.editMode = GlobalConst.EditMode.DRAW;
+                GlobalConst.editMode = GlobalConst.EditMode.Draw;
                 inkC.eraserRect.Visibility = System.Windows.Visibility.Collapsed;
                 eraserBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\橡皮擦.png"));
                 eraserBtn.Tag = "橡皮";
@@ -491,12 +492,12 @@ namespace WeLinkWhiteBoard
         /// <param name="e"></param>
         private void whiteBtn_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            GlobalConst.Color = GlobalConst.ColorEnum.WHITE;
+            GlobalConst.Color = GlobalConst.ColorEnum.White;
             whiteBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\白色（选中）.png"));
             redBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\红色.png"));
             if (eraserBtn.Tag.ToString() == "画笔")
             {
-                GlobalConst.editMode = GlobalConst.EditMode.DRAW;
+                GlobalConst.editMode = GlobalConst.EditMode.Draw;
                 inkC.eraserRect.Visibility = System.Windows.Visibility.Collapsed;
                 eraserBtn.Source = new BitmapImage(new System.Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\橡皮擦.png"));
                 eraserBtn.Tag = "橡皮";
@@ -514,7 +515,7 @@ namespace WeLinkWhiteBoard
             // white.
             if (eraserBtn.Tag.ToString() == "橡皮")
             {
-                GlobalConst.editMode = GlobalConst.EditMode.ERASER;
+                GlobalConst.editMode = GlobalConst.EditMode.Eraser;
                 redBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\红色.png"));
                 whiteBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\白色.png"));
                 eraserBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\橡皮擦（选中）.png"));
@@ -523,12 +524,12 @@ namespace WeLinkWhiteBoard
             }
             else
             {
-                GlobalConst.editMode = GlobalConst.EditMode.DRAW;
+                GlobalConst.editMode = GlobalConst.EditMode.Draw;
                 inkC.eraserRect.Visibility = System.Windows.Visibility.Collapsed;
                 redBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\红色.png"));
                 whiteBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\白色（选中）.png"));
                 eraserBtn.Source = new BitmapImage(new Uri(System.Windows.Forms.Application.StartupPath + "\\Img\\橡皮擦.png"));
-                GlobalConst.Color = GlobalConst.ColorEnum.WHITE;
+                GlobalConst.Color = GlobalConst.ColorEnum.White;
                 eraserBtn.Tag = "橡皮";
             }
         }
