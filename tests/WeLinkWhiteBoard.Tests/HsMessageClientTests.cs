@@ -60,14 +60,14 @@ namespace WeLinkWhiteBoard.Tests
                 BlockingCollection<string> received = new BlockingCollection<string>();
                 receiver.MqttMsgPublishReceived += (sender, e) => received.Add(Encoding.UTF8.GetString(e.Message));
                 receiver.subscribeTopic("group1");
-                HsMessageClient.HsMessageClient sender1 = new HsMessageClient.HsMessageClient("127.0.0.1", port);
-                sender1.subscribeTopic("group1");
+                HsMessageClient.HsMessageClient publisher = new HsMessageClient.HsMessageClient("127.0.0.1", port);
+                publisher.subscribeTopic("group1");
                 Thread.Sleep(300);
 
                 string record = "010080" + "0035" + "0140" + "002" + "00:1A:2B:3C:4D:5E" + "1";
-                lock (sender1.msgList)
+                lock (publisher.msgList)
                 {
-                    sender1.msgList.Add(record);
+                    publisher.msgList.Add(record);
                 }
                 string message;
                 Assert.True(received.TryTake(out message, 5000));
