@@ -58,7 +58,8 @@ namespace Common
 
         private static void WriteLog(string fileName, string msg)
         {
-            // One lock for both files, since the logs are written from the UI, network and drawing threads.
+            // One lock for both files, since the logs are written from the UI, network and drawing
+            // threads.
             lock (logLock)
             {
                 File.AppendAllText(StartupParth + fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + Environment.NewLine);
