@@ -32,6 +32,17 @@ namespace UdpSocketLib
         private MessageDetail mDetailMessage=new MessageDetail() ;
         [DataMember]
         public MessageDetail detailMessage { get { return mDetailMessage; } set { mDetailMessage = value; } }
+
+        /// <summary>
+        /// The serializer skips field initializers, so the fields that the command handlers read
+        /// without a null check get their initial values here when a JSON key is absent.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            mCommandTypeStr = string.Empty;
+            mDetailMessage = new MessageDetail();
+        }
         public void printMsg()
         {
               Common.GlobalConst.SYLATRA_REC_LOG("Sequence: " + sequence);

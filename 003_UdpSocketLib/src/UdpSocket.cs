@@ -90,10 +90,9 @@ namespace UdpSocketLib
             Byte[] result;
             // IPEndPoint类的初始化，项目中用于存储访问端的IP地址和端口号
             IPEndPoint remotePoint = new IPEndPoint(IPAddress.Any, 0);
-            // The loop stops only when the shared flag is cleared. Closing the client makes
-            // Receive throw, which is caught and logged, so with the flag still set the loop keeps
-            // spinning on a null client.
-            while (GlobalConst.runThreadFlag)
+            // The loop stops when the shared flag is cleared or close_server drops the client.
+            // Closing the client makes Receive throw, which is caught and logged.
+            while (GlobalConst.runThreadFlag && udpClient != null)
             {
                 try
                 {
@@ -192,9 +191,8 @@ namespace UdpSocketLib
             try
             {
                 //将json数据转化为JsonMessage对象
-                System.IO.MemoryStream mStream = new System.IO.MemoryStream(Encoding.Default.GetBytes(msg));
-                // Encoding.Default is the system ANSI code page, while receive decoded UTF-8.
-                // Non-ASCII text can therefore change between the two steps.
+                // Encoded back to UTF-8, as receive decoded it, so non-ASCII text stays intact.
+                System.IO.MemoryStream mStream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(msg));
                 completedMessage = (JsonMessage)new DataContractJsonSerializer(typeof(JsonMessage)).ReadObject(mStream);
                 completedMessage.printMsg();
             }
@@ -214,7 +212,6 @@ namespace UdpSocketLib
                     process_exit_msg(completedMessage);
                     break;
                 // Within 10013, an unrecognised commandTypeStr gets no reply and raises no event.
-                // A null commandTypeStr throws outside the try block.
                 case 10013:
                     if (completedMessage.commandTypeStr.ToLower() == "applyforhost")
                     {

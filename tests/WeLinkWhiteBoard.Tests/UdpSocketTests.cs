@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using Common;
 using UdpSocketLib;
 using Xunit;
 
@@ -64,6 +67,11 @@ namespace WeLinkWhiteBoard.Tests
 
             client.Command(@"{""sequence"":10012,""commandType"":10012,""commandTypeStr"":""meetingexit"",""detailMessage"":{""whiteboard"":""no change""}}");
             Assert.False(clearStrokeFlag);
+
+            // Without detailMessage the whiteboard is left as it is.
+            clearStrokeFlag = null;
+            Assert.Equal(UdpMsg.meetingexit_ret, client.Command(@"{""commandType"":10012,""commandTypeStr"":""meetingexit""}"));
+            Assert.False(clearStrokeFlag);
             client.udpServer.exitWeLinkEvent -= handler;
         }
 
@@ -78,11 +86,29 @@ namespace WeLinkWhiteBoard.Tests
             Assert.Equal("alice", applied);
             Assert.Equal(UdpMsg.giveuphost_ret, client.Command(@"{""commandType"":10013,""commandTypeStr"":""giveuphost"",""detailMessage"":{""member"":""bob""}}"));
             Assert.Equal("bob", gaveUp);
+            Assert.Equal(UdpMsg.applyforhost_ret, client.Command(@"{""commandType"":10013,""commandTypeStr"":""applyforhost"",""detailMessage"":{""member"":""张三""}}"));
+            Assert.Equal("张三", applied);
+            Assert.Equal(UdpMsg.giveuphost_ret, client.Command(@"{""commandType"":10013,""commandTypeStr"":""giveuphost""}"));
+            Assert.Equal("", gaveUp);
 
             // Text that is not JSON gets no reply, so the next reply is the unknown command's.
             byte[] notJson = Encoding.UTF8.GetBytes("not json");
             client.desktop.Send(notJson, notJson.Length, new IPEndPoint(IPAddress.Loopback, 11025));
             Assert.Equal("bad msg for whiteboard", client.Command(@"{""commandType"":10099,""commandTypeStr"":""meetingexit""}"));
+        }
+
+        [Fact]
+        public void ClosedServerStopsReceivingAndBindsAgain()
+        {
+            string log = GlobalConst.StartupParth + "SYLATRA.log";
+            client.udpServer.close_server();
+            Thread.Sleep(200);
+            long length = new FileInfo(log).Length;
+            Thread.Sleep(300);
+            Assert.Equal(length, new FileInfo(log).Length);
+
+            Assert.True(client.udpServer.init_server());
+            Assert.Equal("hello", client.Receive());
         }
 
         [Fact]
