@@ -42,7 +42,7 @@ namespace SolneLix
             double deltaY = Math.Abs(P1.Y - P2.Y);
             double Distance, Distance1;
             // When deltaY is zero this becomes infinity (or NaN when deltaX is also zero), so the
-            // later formulas rely on the deltaX check below.
+            // formulas below divide by its square, and a zero deltaX is checked separately.
             double ratio = (double)deltaX / deltaY;
             double deltaX_result, deltaY_result;
             Point p0 = new Point();
@@ -57,7 +57,7 @@ namespace SolneLix
             {
                 // Radius of a width-by-height ellipse along the slope ratio; for width 4, height 2
                 // and ratio 1 this gives 8 * sqrt(2 / 20), about 2.53.
-                Distance = (width * height) * Math.Sqrt((1 + ratio * ratio) / (width * width * ratio * ratio + height * height));//根据方向生成正切点
+                Distance = (width * height) * Math.Sqrt((1 / (ratio * ratio) + 1) / (width * width + height * height / (ratio * ratio)));//根据方向生成正切点
             }
 
             //根据点的密集度调整点的偏移量
@@ -72,7 +72,7 @@ namespace SolneLix
             deltaX_result = Distance1 / Math.Sqrt(1 + ratio * ratio);
             // Splits Distance1 into X and Y parts along the same slope, so their combined length
             // equals Distance1.
-            deltaY_result = ratio * Distance1 / Math.Sqrt(1 + ratio * ratio);
+            deltaY_result = Distance1 / Math.Sqrt(1 / (ratio * ratio) + 1);
 
             //这两个点是为了计算法向量的
             B.X = (P2.X + (P1.X - P2.X) * (Math.Sqrt(deltaX_result * deltaX_result + deltaY_result * deltaY_result)) / ((Math.Sqrt((P2.X - P1.X) * (P2.X - P1.X) + (P2.Y - P1.Y) * (P2.Y - P1.Y)))));
@@ -382,6 +382,11 @@ namespace SolneLix
             {
                 InsertFirstPointFlag = true;
                 List<Point> pList = new List<Point>();
+                // addPoints also moves LastPoint, LastAngle and the direction flags, so the
+                // comparison pass below gives them back afterwards.
+                Point[] lastPointBak = (Point[])LastPoint.Clone();
+                double lastAngleBak = LastAngle;
+                int lastDirXBak = LastDirX, lastDirYBak = LastDirY;
                 if (TouchPointList.Count > 0)
                 {
                     Point prePoint1 = new Point();
@@ -404,9 +409,14 @@ namespace SolneLix
                         lastPoint = (Point)StylusPoints[i];
                     }
                 }
+                LastPoint = lastPointBak;
+                LastAngle = lastAngleBak;
+                LastDirX = lastDirXBak;
+                LastDirY = lastDirYBak;
                 // For the first two segments pList holds 2 start points plus 2 per segment, so its
-                // first three entries are compared.
-                if (tempPoints.Count >= pList.Count)
+                // first three entries are compared. A shorter tempPoints, such as the last offsets
+                // alone, lacks them and is rebuilt.
+                if (pList.Count > 2)
                 {
                     if (!(tempPoints.Contains(pList[0]) && tempPoints.Contains(pList[1]) && tempPoints.Contains(pList[2])))
                     {
@@ -470,11 +480,11 @@ namespace SolneLix
 
         /// <summary>
         /// Angle of the segment to the X axis in 0 to pi/2; direction signs are handled by the
-        /// caller. A vertical segment divides by zero and gives pi/2.
+        /// caller. A vertical segment gives pi/2, and two equal points give 0.
         /// </summary>
         private double calculateAngle(Point last, Point next)
         {
-            return Math.Atan(Math.Abs(last.Y - next.Y) / Math.Abs(last.X - next.X));
+            return Math.Atan2(Math.Abs(last.Y - next.Y), Math.Abs(last.X - next.X));
         }
 
         public MyStroke(StylusPointCollection pts) : base(pts)
@@ -492,11 +502,11 @@ namespace SolneLix
 
         /// <summary>
         /// Touch-sized outline rebuild; when points are not being added live, the newest sample's
-        /// offsets are appended first.
+        /// offsets are appended first, once.
         /// </summary>
         private void FormPath(TouchSize currTouchPoint, TouchSize preTouchPoint, Point currPoint, Point prePoint, Point prePoint1)
         {
-            if (!AddPointFlag)
+            if (!AddPointFlag && (LastPoint[0] != currPoint || tempPoints.Count == 0))
             {
                 if (!(addPoints(currTouchPoint, preTouchPoint, currPoint, prePoint, prePoint1, ref tempPoints)))
                     return;
@@ -817,7 +827,8 @@ namespace SolneLix
         /// <param name="prePoint">倒数第二个点</param>
         public void FormPath(Point p, Point prePoint)
         {
-            if (!AddPointFlag)
+            // A repeated render of the same last point appends no second copy of its offsets.
+            if (!AddPointFlag && (LastPoint[0] != p || tempPoints.Count == 0))
             {
                 if (!(addPoints(p, prePoint, ref tempPoints)))
                     return;

@@ -111,12 +111,11 @@ namespace SolneLix
         }
 
         /// <summary>
-        /// The margin puts the block's top-left corner at the input point. The block is
-        /// left-aligned and top-aligned in the Grid, and the erase rectangle used elsewhere is
-        /// centred on the point.
+        /// The margin centres the block on the input point, as the erase rectangle used elsewhere
+        /// is. The block is left-aligned and top-aligned in the Grid.
         /// </summary>
         public void EraserPosition(double x, double y) {
-            eraserRect.Margin = new Thickness(x, y, 0, 0);
+            eraserRect.Margin = new Thickness(x - eraserRect.Width / 2, y - eraserRect.Height / 2, 0, 0);
         }
 
         struct ReplacStruct
@@ -373,6 +372,8 @@ namespace SolneLix
         /// </summary>
         private void inkCanvas_TouchDown(object sender, TouchEventArgs e)
         {
+            // Handled touch is not promoted to mouse events, which would draw and send it twice.
+            e.Handled = true;
             if (!ResetParaAfterOverTimer.IsEnabled)
             {
                 ResetParaAfterOverTimer.Start();
@@ -453,6 +454,7 @@ namespace SolneLix
 
         private void inkCanvas_PreviewTouchMove(object sender, TouchEventArgs e)
         {
+            e.Handled = true;
             PointItem item = new PointItem();
             item.Mac = Common.GlobalConst.Mac;
             TouchPoint tp = e.GetTouchPoint(this);
@@ -536,6 +538,7 @@ namespace SolneLix
         /// </summary>
         private void inkCanvas_PreviewTouchUp(object sender, TouchEventArgs e)
         {
+            e.Handled = true;
             PointItem item = new PointItem();
             item.Mac = Common.GlobalConst.Mac;
             TouchPoint tp = e.GetTouchPoint(this);
@@ -1033,7 +1036,7 @@ namespace SolneLix
         /// <summary>
         /// Makes up a lift for every device whose last down or move is 300 ms or more old. For
         /// example, a move at 1000 ms with a tick at 1320 ms triggers a lift at the last known
-        /// point.
+        /// point. The mouse is not lifted while its left button is still held.
         /// </summary>
         private void ResetParaAfterOverTimer_Tick(object sender, EventArgs e)
         {
@@ -1056,7 +1059,7 @@ namespace SolneLix
                 //超时处理
                 foreach (KeyValuePair<Int32, Int64> kvp in tempList)
                 {
-                    if (CurTime - kvp.Value < 300)
+                    if (CurTime - kvp.Value < 300 || (kvp.Key == mouseId && Mouse.LeftButton == MouseButtonState.Pressed))
                     {//时间小于此时间就跳过，时间为经验时间，不好估计。
                         continue;
                     }

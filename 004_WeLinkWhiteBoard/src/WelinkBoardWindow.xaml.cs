@@ -49,10 +49,10 @@ namespace WeLinkWhiteBoard
         private void udpServer_giveUpChiefUserEvent(String userId)
         {
             // A lead-user command is honoured only when its id matches this user, ignoring case.
-            // Before the group is joined, localGroupInfo is null.
-            if (string.IsNullOrEmpty(userId) || !userId.Equals(localGroupInfo.userId, System.StringComparison.InvariantCultureIgnoreCase))
+            // Before the group is joined, localGroupInfo is null and the command is refused.
+            if (localGroupInfo == null || string.IsNullOrEmpty(userId) || !userId.Equals(localGroupInfo.userId, System.StringComparison.InvariantCultureIgnoreCase))
             {
-                GlobalConst.SAGER_REC_LOG("===udpServer_giveUpChiefUserEvent error, receive userId is invalid." + userId + " and local userId is " + localGroupInfo.userId, GlobalConst.DebugLevelType.INFO);
+                GlobalConst.SAGER_REC_LOG("===udpServer_giveUpChiefUserEvent error, receive userId is invalid." + userId + " and local userId is " + localGroupInfo?.userId, GlobalConst.DebugLevelType.INFO);
                 return;
             }
             // The literal "INVALID_CHIEF_USER" is sent as the lead user id when stepping down.
@@ -62,9 +62,9 @@ namespace WeLinkWhiteBoard
 
         private void udpServer_applyForChiefUserEvent(string userId)
         {
-            if (string.IsNullOrEmpty(userId) || !userId.Equals(localGroupInfo.userId, System.StringComparison.InvariantCultureIgnoreCase))
+            if (localGroupInfo == null || string.IsNullOrEmpty(userId) || !userId.Equals(localGroupInfo.userId, System.StringComparison.InvariantCultureIgnoreCase))
             {
-                GlobalConst.SAGER_REC_LOG("===udpServer_applyForChiefUserEvent error, receive userId is invalid." + userId + " and local userId is " + localGroupInfo.userId, GlobalConst.DebugLevelType.INFO);
+                GlobalConst.SAGER_REC_LOG("===udpServer_applyForChiefUserEvent error, receive userId is invalid." + userId + " and local userId is " + localGroupInfo?.userId, GlobalConst.DebugLevelType.INFO);
                 return;
             }
             WebLinkRestServicecs.GetInstance().UpdateChiefUserToGroup(localGroupInfo.name, localGroupInfo.userId);
@@ -127,8 +127,7 @@ namespace WeLinkWhiteBoard
             }
             catch (System.Exception ex)
             {
-
-
+                GlobalConst.SAGER_REC_LOG("InitNetService error : " + ex.Message, GlobalConst.DebugLevelType.INFO);
             }
         }
 
@@ -181,12 +180,12 @@ namespace WeLinkWhiteBoard
                     string userIdList = groupInfoX1.userIdList;
                     localGroupInfo = new LocalGroupInfo();
 
-                    // Contains is a substring test on the raw list, so a user name contained in
-                    // another user's id also matches. In that case localGroupInfo stays empty and
-                    // this method carries on to the refresh thread.
-                    if (!string.IsNullOrEmpty(userIdList) && userIdList.Contains(GlobalConst.UserName))
+                    // The user ids in the comma-separated list are matched whole. A user already in
+                    // the list is not joined again, and no refresh thread starts.
+                    if (!string.IsNullOrEmpty(userIdList) && Array.IndexOf(userIdList.Split(",".ToCharArray()), GlobalConst.UserName) >= 0)
                     {
                         GlobalConst.SAGER_REC_LOG("create group error! The user has already existed!", GlobalConst.DebugLevelType.INFO);
+                        return;
                     }
                     else
                     {
@@ -244,7 +243,7 @@ namespace WeLinkWhiteBoard
             }
             catch (System.Exception ex)
             {
-
+                GlobalConst.SAGER_REC_LOG("WebServiceConn error : " + ex.Message, GlobalConst.DebugLevelType.INFO);
             }
         }
 
@@ -335,8 +334,7 @@ namespace WeLinkWhiteBoard
             System.Configuration.Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None);
             AppSettingsSection appSection = config.AppSettings;
             // serviceIp and servicePort are read from the app config next to the executable.
-            // Convert.ToInt32 throws on a non-numeric port, and the caller swallows that
-            // exception.
+            // Convert.ToInt32 throws on a non-numeric port, and the caller logs that exception.
             string serviceIp = appSection.Settings["serviceIp"].Value;
             string servicePort = appSection.Settings["servicePort"].Value;
             string topic = GlobalConst.GroupName;
@@ -545,7 +543,7 @@ namespace WeLinkWhiteBoard
             // user leaves the group.
             if (clearStokeFlag)
             {
-                if (localGroupInfo != null)
+                if (localGroupInfo != null && localGroupInfo.userId != null)
                 {
                     WebLinkRestServicecs.GetInstance().UpdateStrokeInfoToGroup(localGroupInfo.code, localGroupInfo.userId, "");
                 }
@@ -555,7 +553,9 @@ namespace WeLinkWhiteBoard
 
         private void closeBtn_MouseDown(object sender, MouseButtonEventArgs e)  //关闭小程序WelinkBoard.exe
         {
-            if (localGroupInfo != null)
+            // A join that failed leaves localGroupInfo without a userId, and there is no group to
+            // leave.
+            if (localGroupInfo != null && localGroupInfo.userId != null)
             {
                 groupInfoX = WebLinkRestServicecs.GetInstance().DeleteUserFromGroups(localGroupInfo.name, localGroupInfo.userId);
                 if (groupInfoX != null)
@@ -631,7 +631,7 @@ namespace WeLinkWhiteBoard
                         string userIdList = groupInfoX1.userIdList;
                         localGroupInfo = new LocalGroupInfo();
 
-                        if (!string.IsNullOrEmpty(userIdList) && userIdList.Contains(GlobalConst.UserName))
+                        if (!string.IsNullOrEmpty(userIdList) && Array.IndexOf(userIdList.Split(",".ToCharArray()), GlobalConst.UserName) >= 0)
                         {
                             GlobalConst.SAGER_REC_LOG("create group error! The user has already existed!", GlobalConst.DebugLevelType.INFO);
                             return;
@@ -685,7 +685,7 @@ namespace WeLinkWhiteBoard
             }
             catch (System.Exception ex)
             {
-                
+                GlobalConst.SAGER_REC_LOG("webService error : " + ex.Message, GlobalConst.DebugLevelType.INFO);
             }
         }
 
