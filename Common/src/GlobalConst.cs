@@ -36,7 +36,7 @@ namespace Common
         /// <summary>
         /// The program's folder, ending in a separator, so callers append a file name directly.
         /// </summary>
-        public static string StartupParth = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        public static string StartupPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Starts true because SolneLix's drawThread starts in the window's field initializer,
@@ -62,7 +62,7 @@ namespace Common
             // threads.
             lock (logLock)
             {
-                File.AppendAllText(StartupParth + fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + Environment.NewLine);
+                File.AppendAllText(StartupPath + fileName, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + msg + Environment.NewLine);
             }
         }
     }

@@ -21,7 +21,7 @@ namespace Common
         private WebLinkRestServicecs()
         {
             ExeConfigurationFileMap configFile = new ExeConfigurationFileMap();
-            configFile.ExeConfigFilename = GlobalConst.StartupParth + "WelinkWhiteBoard.exe.config";
+            configFile.ExeConfigFilename = GlobalConst.StartupPath + "WelinkWhiteBoard.exe.config";
             Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None);
             webServiceUrl = config.AppSettings.Settings["webServiceUrl"].Value;
         }

@@ -204,7 +204,7 @@ namespace WeLinkWhiteBoard
                             // The saved drawing is staged through webLink.hbf so that
                             // StrokeCollection can read it as a stream. An empty or missing server
                             // value writes zero bytes, and loading is skipped.
-                            var fs = System.IO.File.Open(GlobalConst.StartupParth + "webLink.hbf", FileMode.Create);
+                            var fs = System.IO.File.Open(GlobalConst.StartupPath + "webLink.hbf", FileMode.Create);
                             if (!string.IsNullOrEmpty(resInkCStrokeInfo))
                             {
                                 argBufs = System.Convert.FromBase64String(resInkCStrokeInfo);
@@ -249,12 +249,11 @@ namespace WeLinkWhiteBoard
 
         private void refreshInkCThreadProcess(object obj)
         {
-            string startupParth = GlobalConst.StartupParth;
             byte[] locInkCInfos = new byte[0];
 
-            if (!System.IO.Directory.Exists(startupParth))
+            if (!System.IO.Directory.Exists(GlobalConst.StartupPath))
             {
-                System.IO.Directory.CreateDirectory(startupParth);
+                System.IO.Directory.CreateDirectory(GlobalConst.StartupPath);
             }
 
             // Polls the group until runThreadFlag is cleared on shutdown. Each pass refreshes
@@ -280,7 +279,7 @@ namespace WeLinkWhiteBoard
                 string resInkCStrokeInfo = "";
                 // FileMode.Create truncates the file on every pass. The upload therefore contains
                 // only the current strokes and never leftovers from a longer earlier save.
-                var fs = System.IO.File.Open(startupParth + "webLink.hbf", FileMode.Create);
+                var fs = System.IO.File.Open(GlobalConst.StartupPath + "webLink.hbf", FileMode.Create);
                 fs.Seek(0, SeekOrigin.Begin);
 
                 // Only the lead user uploads, every 5 s. Other users just re-check the lead-user
@@ -650,7 +649,7 @@ namespace WeLinkWhiteBoard
 
                                 string resInkCStrokeInfo = WebLinkRestServicecs.GetInstance().GetStrokeInfoFromGroup(localGroupInfo.code);
                                 byte[] argBufs = new byte[0];
-                                var fs = System.IO.File.Open(GlobalConst.StartupParth + "webLink.hbf", FileMode.Create);
+                                var fs = System.IO.File.Open(GlobalConst.StartupPath + "webLink.hbf", FileMode.Create);
                                 if (!string.IsNullOrEmpty(resInkCStrokeInfo))
                                 {
                                     argBufs = System.Convert.FromBase64String(resInkCStrokeInfo);

@@ -100,7 +100,7 @@ namespace WeLinkWhiteBoard.Tests
         [Fact]
         public void ClosedServerStopsReceivingAndBindsAgain()
         {
-            string log = GlobalConst.StartupParth + "SYLATRA.log";
+            string log = GlobalConst.StartupPath + "SYLATRA.log";
             client.udpServer.close_server();
             Thread.Sleep(200);
             long length = new FileInfo(log).Length;

@@ -12,9 +12,9 @@ namespace WeLinkWhiteBoard.Tests
         public void GroupSessionRunsThroughTheService()
         {
             ExeConfigurationFileMap configFile = new ExeConfigurationFileMap();
-            configFile.ExeConfigFilename = GlobalConst.StartupParth + "WelinkWhiteBoard.exe.config";
+            configFile.ExeConfigFilename = GlobalConst.StartupPath + "WelinkWhiteBoard.exe.config";
             string url = ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None).AppSettings.Settings["webServiceUrl"].Value;
-            Process server = Process.Start(new ProcessStartInfo("mono", GlobalConst.StartupParth + "WebLinkServer.exe " + url) { UseShellExecute = false });
+            Process server = Process.Start(new ProcessStartInfo("mono", GlobalConst.StartupPath + "WebLinkServer.exe " + url) { UseShellExecute = false });
             try
             {
                 WebLinkRestServicecs service = WebLinkRestServicecs.GetInstance();
