@@ -43,7 +43,7 @@ namespace SolneLix
             double Distance, Distance1;
             // When deltaY is zero this becomes infinity (or NaN when deltaX is also zero), so the
             // formulas below divide by its square, and a zero deltaX is checked separately.
-            double ratio = (double)deltaX / deltaY;
+            double ratio = deltaX / deltaY;
             double deltaX_result, deltaY_result;
             Point p0 = new Point();
             Point p1 = new Point();
@@ -335,12 +335,12 @@ namespace SolneLix
         {
             if (tempPoints.Count() <= 2)
                 return;
-            Point First = (Point)tempPoints.First();
-            Point Last = (Point)tempPoints.Last();
+            Point First = tempPoints.First();
+            Point Last = tempPoints.Last();
             // Remove drops the first equal value, so if the last point equals an earlier one an
             // earlier entry is removed.
-            tempPoints.Remove((Point)tempPoints.First());
-            tempPoints.Remove((Point)tempPoints.Last());
+            tempPoints.Remove(tempPoints.First());
+            tempPoints.Remove(tempPoints.Last());
             Point p = new Point();
             Point Insertp = new Point(), Addp = new Point();
 
@@ -556,14 +556,11 @@ namespace SolneLix
             // A single point has no direction to offset from.
             if (StylusPoints.Count == 1)  return false;
 
-            double deltaX = Math.Abs(prePoint.X - p.X);
-            double deltaY = Math.Abs(prePoint.Y - p.Y);
             // Half the drawing width, so the outer and inner points are one full width apart.
             double width = DrawingAttributes.Width / 2;
             Point outP = new Point();
             Point inP = new Point();
             double angle = calculateAngle(prePoint, p);
-            double angle1 = angle;
 
             // Sine feeds X and cosine feeds Y so the offset is perpendicular to the segment.
             double deltaXAxis = width * Math.Sin(angle);
@@ -624,7 +621,7 @@ namespace SolneLix
             pointList.Add(inP);
 
             // Kept so AddTheLastPoint can extend the stroke past its end in the same direction.
-            LastAngle = angle1;// 反向保存角度的作用是，当鼠标释放时，可以使用该角度计算出终点位置，以此改善due的值。
+            LastAngle = angle;// 反向保存角度的作用是，当鼠标释放时，可以使用该角度计算出终点位置，以此改善due的值。
             //保存前两个插值点，释放鼠标时，可以使用它来和终点， 倒数第二个插值点进行对比。
             LastPoint[1] = LastPoint[0];
             LastPoint[0] = p;
@@ -634,9 +631,6 @@ namespace SolneLix
         public bool addPoints(TouchSize currTouchPoint, TouchSize preTouchPoint, Point currPoint, Point prePoint, Point prePoint1, ref List<Point> pointList)
         {
             if (StylusPoints.Count == 1) return false;
-            
-            double deltaX = Math.Abs(prePoint.X - currPoint.X);
-            double deltaY = Math.Abs(prePoint.Y - currPoint.Y);
             double preW, preH, currW, currH;
             // Touch size is capped at 30 wide and 70 high before scaling; with ratio 18 the
             // largest offsets are about 1.67 and 3.89.
@@ -866,8 +860,7 @@ namespace SolneLix
         {
             #region
 
-            Pen deletePen = null;
-            deletePen = new Pen
+            Pen deletePen = new Pen
             {
                 Brush = new SolidColorBrush(drawingAttributes.Color),
                 Thickness = 1,

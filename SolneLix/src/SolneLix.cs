@@ -240,8 +240,8 @@ namespace SolneLix
                 // negative coordinate shifts every later field.
                 StringBuilder sb = new StringBuilder();
                 sb.Append(string.Format("{0:D6}", item.DeviceId));
-                sb.Append(string.Format("{0:D4}", (int)item.point.X)); ;
-                sb.Append(string.Format("{0:D4}", (int)item.point.Y)); ;
+                sb.Append(string.Format("{0:D4}", (int)item.point.X));
+                sb.Append(string.Format("{0:D4}", (int)item.point.Y));
 
                 if (Common.GlobalConst.editMode == Common.GlobalConst.EditMode.Eraser)
                 {
@@ -331,8 +331,8 @@ namespace SolneLix
 
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("{0:D6}", item.DeviceId));
-            sb.Append(string.Format("{0:D4}", (int)item.point.X)); ;
-            sb.Append(string.Format("{0:D4}", (int)item.point.Y)); ;
+            sb.Append(string.Format("{0:D4}", (int)item.point.X));
+            sb.Append(string.Format("{0:D4}", (int)item.point.Y));
 
             if (Common.GlobalConst.editMode == Common.GlobalConst.EditMode.Eraser)
             {
@@ -415,8 +415,8 @@ namespace SolneLix
 
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("{0:D6}", item.DeviceId));
-            sb.Append(string.Format("{0:D4}", (int)item.point.X)); ;
-            sb.Append(string.Format("{0:D4}", (int)item.point.Y)); ;
+            sb.Append(string.Format("{0:D4}", (int)item.point.X));
+            sb.Append(string.Format("{0:D4}", (int)item.point.Y));
 
             if (Common.GlobalConst.editMode == Common.GlobalConst.EditMode.Eraser)
             {
@@ -494,8 +494,8 @@ namespace SolneLix
 
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("{0:D6}", item.DeviceId));
-            sb.Append(string.Format("{0:D4}", (int)item.point.X)); ;
-            sb.Append(string.Format("{0:D4}", (int)item.point.Y)); ;
+            sb.Append(string.Format("{0:D4}", (int)item.point.X));
+            sb.Append(string.Format("{0:D4}", (int)item.point.Y));
 
             if (Common.GlobalConst.editMode == Common.GlobalConst.EditMode.Eraser)
             {
@@ -879,12 +879,12 @@ namespace SolneLix
                     {
                         stroke = new MyStroke(currPointDict[item.DeviceId.ToString() + item.Mac],
                             currTouchPoint[item.DeviceId.ToString() + item.Mac].TouchPointList,
-                            (double)((double)defaultDrawingAttributes.Width / (double)widthPercentage / 1.0f), defaultDrawingAttributes.Width, StrokeType.Normal, true);
+                            defaultDrawingAttributes.Width / widthPercentage / 1.0f, defaultDrawingAttributes.Width, StrokeType.Normal, true);
                     }
                     else
                     {
                         stroke = new MyStroke(currPointDict[item.DeviceId.ToString() + item.Mac],
-                            (double)((double)defaultDrawingAttributes.Width / (double)widthPercentage / 1.0f), defaultDrawingAttributes.Width, StrokeType.Normal, true);
+                            defaultDrawingAttributes.Width / widthPercentage / 1.0f, defaultDrawingAttributes.Width, StrokeType.Normal, true);
                     }
 
 
@@ -986,8 +986,8 @@ namespace SolneLix
 
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("{0:D6}", item.DeviceId));
-            sb.Append(string.Format("{0:D4}", (int)item.point.X)); ;
-            sb.Append(string.Format("{0:D4}", (int)item.point.Y)); ;
+            sb.Append(string.Format("{0:D4}", (int)item.point.X));
+            sb.Append(string.Format("{0:D4}", (int)item.point.Y));
 
             if (Common.GlobalConst.editMode == Common.GlobalConst.EditMode.Eraser)
             {

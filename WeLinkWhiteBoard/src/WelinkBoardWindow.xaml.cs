@@ -153,7 +153,6 @@ namespace WeLinkWhiteBoard
             {
                 GroupInfo groupInfoX1 = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
 
-                string username = GlobalConst.UserName;
                 // A missing group means this user creates it and becomes lead user. An existing
                 // group means joining as an ordinary user and loading the saved drawing.
                 if (groupInfoX1 == null)
@@ -606,7 +605,6 @@ namespace WeLinkWhiteBoard
                     hsConnect();
 
                     GroupInfo groupInfoX1 = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
-                    string username = GlobalConst.UserName;
                     if (groupInfoX1 == null)
                     {
                         GlobalConst.SAGER_REC_LOG("User name :" + GlobalConst.UserName, GlobalConst.DebugLevelType.INFO);
