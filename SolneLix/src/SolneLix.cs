@@ -879,12 +879,12 @@ namespace SolneLix
                     {
                         stroke = new MyStroke(currPointDict[item.DeviceId.ToString() + item.Mac],
                             currTouchPoint[item.DeviceId.ToString() + item.Mac].TouchPointList,
-                            defaultDrawingAttributes.Width / widthPercentage / 1.0f, defaultDrawingAttributes.Width, StrokeType.Normal, true);
+                            defaultDrawingAttributes.Width / widthPercentage / ratio, defaultDrawingAttributes.Width, StrokeType.Normal, true);
                     }
                     else
                     {
                         stroke = new MyStroke(currPointDict[item.DeviceId.ToString() + item.Mac],
-                            defaultDrawingAttributes.Width / widthPercentage / 1.0f, defaultDrawingAttributes.Width, StrokeType.Normal, true);
+                            defaultDrawingAttributes.Width / widthPercentage / ratio, defaultDrawingAttributes.Width, StrokeType.Normal, true);
                     }
 
 

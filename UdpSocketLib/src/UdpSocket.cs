@@ -138,7 +138,7 @@ namespace UdpSocketLib
             try
             {
                 //本机Desktop端地址
-                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), remotePort);
+                IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Loopback, remotePort);
                 // Goes to fixed loopback port 11001 from the bound socket, so replies leave from
                 // 11025.
                 udpClient.Send(result, result.Length, remoteEndPoint);
