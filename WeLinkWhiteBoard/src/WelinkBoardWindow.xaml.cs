@@ -30,7 +30,7 @@ namespace WeLinkWhiteBoard
 
         private Thread refreshInkCThread;
 
-        private GroupInfo groupInfoX = new GroupInfo();
+        private GroupInfo groupInfo = new GroupInfo();
 
         private LocalGroupInfo localGroupInfo;
 
@@ -151,19 +151,19 @@ namespace WeLinkWhiteBoard
 
             try
             {
-                GroupInfo groupInfoX1 = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
+                GroupInfo existingGroupInfo = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
 
                 // A missing group means this user creates it and becomes lead user. An existing
                 // group means joining as an ordinary user and loading the saved drawing.
-                if (groupInfoX1 == null)
+                if (existingGroupInfo == null)
                 {
                     GlobalConst.SAGER_REC_LOG("User name :" + GlobalConst.UserName, GlobalConst.DebugLevelType.INFO);
                     localGroupInfo = new LocalGroupInfo();
-                    groupInfoX = WebLinkRestServicecs.GetInstance().CreatNewGroup(GlobalConst.GroupName, GlobalConst.GroupName, GlobalConst.UserName);
-                    if (groupInfoX != null)
+                    groupInfo = WebLinkRestServicecs.GetInstance().CreatNewGroup(GlobalConst.GroupName, GlobalConst.GroupName, GlobalConst.UserName);
+                    if (groupInfo != null)
                     {
-                        localGroupInfo.code = groupInfoX.code;
-                        localGroupInfo.name = groupInfoX.name;
+                        localGroupInfo.code = groupInfo.code;
+                        localGroupInfo.name = groupInfo.name;
                         localGroupInfo.userId = GlobalConst.UserName;
                         localGroupInfo.isChiefUser = true;
 
@@ -176,7 +176,7 @@ namespace WeLinkWhiteBoard
                 }
                 else
                 {
-                    string userIdList = groupInfoX1.userIdList;
+                    string userIdList = existingGroupInfo.userIdList;
                     localGroupInfo = new LocalGroupInfo();
 
                     // The user ids in the comma-separated list are matched whole. A user already in
@@ -189,11 +189,11 @@ namespace WeLinkWhiteBoard
                     else
                     {
                         GlobalConst.SAGER_REC_LOG("User name :" + GlobalConst.UserName, GlobalConst.DebugLevelType.INFO);
-                        groupInfoX = WebLinkRestServicecs.GetInstance().AddComUserToGroup(GlobalConst.GroupName, GlobalConst.UserName);
-                        if (groupInfoX != null)
+                        groupInfo = WebLinkRestServicecs.GetInstance().AddComUserToGroup(GlobalConst.GroupName, GlobalConst.UserName);
+                        if (groupInfo != null)
                         {
-                            localGroupInfo.code = groupInfoX.code;
-                            localGroupInfo.name = groupInfoX.name;
+                            localGroupInfo.code = groupInfo.code;
+                            localGroupInfo.name = groupInfo.name;
                             localGroupInfo.userId = GlobalConst.UserName;
                             localGroupInfo.isChiefUser = false;
 
@@ -260,11 +260,11 @@ namespace WeLinkWhiteBoard
             // change made elsewhere takes effect within one pass.
             while (GlobalConst.runThreadFlag)
             {
-                groupInfoX = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
+                groupInfo = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
                 // If the server call fails, the previous lead-user state is kept.
-                if (groupInfoX != null)
+                if (groupInfo != null)
                 {
-                    if (localGroupInfo.userId == groupInfoX.chiefUserId)
+                    if (localGroupInfo.userId == groupInfo.chiefUserId)
                     {
                         localGroupInfo.isChiefUser = true;
                     }
@@ -534,12 +534,12 @@ namespace WeLinkWhiteBoard
         /// <summary>
         /// 关闭应用程序
         /// </summary>
-        /// <param name="clearStokeFlag">是否清除白板数据</param>
-        private void ShutDownWeLink(bool clearStokeFlag)
+        /// <param name="clearStrokeFlag">是否清除白板数据</param>
+        private void ShutDownWeLink(bool clearStrokeFlag)
         {
-            // When clearStokeFlag is set, the saved drawing is blanked on the server before this
+            // When clearStrokeFlag is set, the saved drawing is blanked on the server before this
             // user leaves the group.
-            if (clearStokeFlag)
+            if (clearStrokeFlag)
             {
                 if (localGroupInfo != null && localGroupInfo.userId != null)
                 {
@@ -555,13 +555,13 @@ namespace WeLinkWhiteBoard
             // leave.
             if (localGroupInfo != null && localGroupInfo.userId != null)
             {
-                groupInfoX = WebLinkRestServicecs.GetInstance().DeleteUserFromGroups(localGroupInfo.name, localGroupInfo.userId);
-                if (groupInfoX != null)
+                groupInfo = WebLinkRestServicecs.GetInstance().DeleteUserFromGroups(localGroupInfo.name, localGroupInfo.userId);
+                if (groupInfo != null)
                 {
-                    if (!string.IsNullOrEmpty(groupInfoX.userIdList))
+                    if (!string.IsNullOrEmpty(groupInfo.userIdList))
                     {
-                        GlobalConst.SAGER_REC_LOG("===Current userid list is " + groupInfoX.userIdList, GlobalConst.DebugLevelType.INFO);
-                        string[] userIdList = groupInfoX.userIdList.Split(",".ToCharArray());
+                        GlobalConst.SAGER_REC_LOG("===Current userid list is " + groupInfo.userIdList, GlobalConst.DebugLevelType.INFO);
+                        string[] userIdList = groupInfo.userIdList.Split(",".ToCharArray());
                         // The server reports an emptied group as a first entry of
                         // "EMPTY_USER_LIST", ignoring case. Only then is the group itself deleted.
                         if (!string.IsNullOrEmpty(userIdList[0]) && userIdList[0].Equals("EMPTY_USER_LIST", System.StringComparison.InvariantCultureIgnoreCase))
@@ -571,12 +571,12 @@ namespace WeLinkWhiteBoard
                     }
                     else
                     {
-                        GlobalConst.SAGER_REC_LOG("===DeleteUserFromGroups error : groupInfoX.userIdList is null or empty.", GlobalConst.DebugLevelType.INFO);
+                        GlobalConst.SAGER_REC_LOG("===DeleteUserFromGroups error : groupInfo.userIdList is null or empty.", GlobalConst.DebugLevelType.INFO);
                     }
                 }
                 else
                 {
-                    GlobalConst.SAGER_REC_LOG("===DeleteUserFromGroups error : groupInfoX is null.", GlobalConst.DebugLevelType.INFO);
+                    GlobalConst.SAGER_REC_LOG("===DeleteUserFromGroups error : groupInfo is null.", GlobalConst.DebugLevelType.INFO);
                 }
             }
             GlobalConst.SAGER_REC_LOG("===========================WelinkBoard is shutting down now!===========================", GlobalConst.DebugLevelType.INFO);
@@ -604,16 +604,16 @@ namespace WeLinkWhiteBoard
                 {
                     hsConnect();
 
-                    GroupInfo groupInfoX1 = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
-                    if (groupInfoX1 == null)
+                    GroupInfo existingGroupInfo = WebLinkRestServicecs.GetInstance().GetSingleGroup(GlobalConst.GroupName);
+                    if (existingGroupInfo == null)
                     {
                         GlobalConst.SAGER_REC_LOG("User name :" + GlobalConst.UserName, GlobalConst.DebugLevelType.INFO);
                         localGroupInfo = new LocalGroupInfo();
-                        groupInfoX = WebLinkRestServicecs.GetInstance().CreatNewGroup(GlobalConst.GroupName, GlobalConst.GroupName, GlobalConst.UserName);
-                        if (groupInfoX != null)
+                        groupInfo = WebLinkRestServicecs.GetInstance().CreatNewGroup(GlobalConst.GroupName, GlobalConst.GroupName, GlobalConst.UserName);
+                        if (groupInfo != null)
                         {
-                            localGroupInfo.code = groupInfoX.code;
-                            localGroupInfo.name = groupInfoX.name;
+                            localGroupInfo.code = groupInfo.code;
+                            localGroupInfo.name = groupInfo.name;
                             localGroupInfo.userId = GlobalConst.UserName;
                             localGroupInfo.isChiefUser = true;
                         }
@@ -625,7 +625,7 @@ namespace WeLinkWhiteBoard
                     }
                     else
                     {
-                        string userIdList = groupInfoX1.userIdList;
+                        string userIdList = existingGroupInfo.userIdList;
                         localGroupInfo = new LocalGroupInfo();
 
                         if (!string.IsNullOrEmpty(userIdList) && Array.IndexOf(userIdList.Split(",".ToCharArray()), GlobalConst.UserName) >= 0)
@@ -636,11 +636,11 @@ namespace WeLinkWhiteBoard
                         else
                         {
                             GlobalConst.SAGER_REC_LOG("User name :" + GlobalConst.UserName, GlobalConst.DebugLevelType.INFO);
-                            groupInfoX = WebLinkRestServicecs.GetInstance().AddComUserToGroup(GlobalConst.GroupName, GlobalConst.UserName);
-                            if (groupInfoX != null)
+                            groupInfo = WebLinkRestServicecs.GetInstance().AddComUserToGroup(GlobalConst.GroupName, GlobalConst.UserName);
+                            if (groupInfo != null)
                             {
-                                localGroupInfo.code = groupInfoX.code;
-                                localGroupInfo.name = groupInfoX.name;
+                                localGroupInfo.code = groupInfo.code;
+                                localGroupInfo.name = groupInfo.name;
                                 localGroupInfo.userId = GlobalConst.UserName;
                                 localGroupInfo.isChiefUser = false;
 
